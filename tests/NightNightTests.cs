@@ -88,6 +88,14 @@ public class NightNightTests : IDisposable
         WaitFor(() => DateTime.Now > end, milliseconds / 1000 + 1);
     }
 
+    private void AssertMode(bool clock)
+    {
+        Assert.Equal(clock ? "Shut down at:" : "Shut down in:", Text("heading"));
+        Assert.Equal(clock ? "Mode: Clock" : "Mode: Timer", Text("modeButton"));
+        Assert.Equal(clock, Get<Panel>("clockPanel").Visible);
+        Assert.Equal(!clock, Get<Panel>("timerPanel").Visible);
+    }
+
     private void SetClock(DateTime time)
     {
         Pick("monthBox", time.Month - 1);
@@ -121,10 +129,7 @@ public class NightNightTests : IDisposable
     {
         DateTime now = DateTime.Now;
         Assert.Equal("Night-Night", form.Text);
-        Assert.Equal("Shut down at:", Text("heading"));
-        Assert.Equal("Mode: Clock", Text("modeButton"));
-        Assert.True(Get<Panel>("clockPanel").Visible);
-        Assert.False(Get<Panel>("timerPanel").Visible);
+        AssertMode(true);
         string shown = Selected("monthBox") + " " + Selected("dayBox") + " " + Selected("hourBox") + ":"
             + Selected("minuteBox") + " " + Text("ampmButton");
         Func<DateTime, string> format = t => t.ToString("MMMM d h:mm ", CultureInfo.CurrentCulture) + (t.Hour >= 12 ? "PM" : "AM");
@@ -140,15 +145,9 @@ public class NightNightTests : IDisposable
     public void ModeButtonSwitchesBetweenClockAndTimer()
     {
         Click("modeButton");
-        Assert.Equal("Shut down in:", Text("heading"));
-        Assert.Equal("Mode: Timer", Text("modeButton"));
-        Assert.True(Get<Panel>("timerPanel").Visible);
-        Assert.False(Get<Panel>("clockPanel").Visible);
+        AssertMode(false);
         Click("modeButton");
-        Assert.Equal("Shut down at:", Text("heading"));
-        Assert.Equal("Mode: Clock", Text("modeButton"));
-        Assert.True(Get<Panel>("clockPanel").Visible);
-        Assert.False(Get<Panel>("timerPanel").Visible);
+        AssertMode(true);
     }
 
     [Fact]
