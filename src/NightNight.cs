@@ -335,7 +335,7 @@ public class NightNight : Form
         warningPopupText = new Label();
         warningPopupText.Font = new Font("Segoe UI", 12.0f, FontStyle.Bold);
         warningPopupText.TextAlign = ContentAlignment.MiddleCenter;
-        warningPopupText.SetBounds(WarningSeconds, 16, 360, 40);
+        warningPopupText.SetBounds(10, 16, 360, 40);
         popup.Controls.Add(warningPopupText);
         Button cancel = new Button();
         cancel.Text = "Cancel Shutdown";
