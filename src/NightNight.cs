@@ -83,15 +83,15 @@ public class NightNight : Form
         Controls.Add(clockPanel);
 
         timerPanel.SetBounds(16, 52, 440, 56);
-        for (int yi = 0; yi <= 10; yi++) timerYearsBox.Items.Add(yi.ToString());
+        for (int y = 0; y <= 10; y++) timerYearsBox.Items.Add(y.ToString());
         AddLabeledCombo(timerPanel, "Years", timerYearsBox, 0, 60);
-        for (int moi = 0; moi <= 11; moi++) timerMonthsBox.Items.Add(moi.ToString());
+        for (int m = 0; m <= 11; m++) timerMonthsBox.Items.Add(m.ToString());
         AddLabeledCombo(timerPanel, "Months", timerMonthsBox, 70, 60);
-        for (int di = 0; di <= 30; di++) timerDaysBox.Items.Add(di.ToString());
+        for (int d = 0; d <= 30; d++) timerDaysBox.Items.Add(d.ToString());
         AddLabeledCombo(timerPanel, "Days", timerDaysBox, 140, 60);
-        for (int ti = 0; ti <= 23; ti++) timerHoursBox.Items.Add(ti.ToString());
+        for (int h = 0; h <= 23; h++) timerHoursBox.Items.Add(h.ToString());
         AddLabeledCombo(timerPanel, "Hours", timerHoursBox, 210, 60);
-        for (int mii = 0; mii < 60; mii++) timerMinutesBox.Items.Add(mii.ToString());
+        for (int mi = 0; mi < 60; mi++) timerMinutesBox.Items.Add(mi.ToString());
         AddLabeledCombo(timerPanel, "Minutes", timerMinutesBox, 280, 60);
         Label fromNow = new Label();
         fromNow.Text = "from now";
